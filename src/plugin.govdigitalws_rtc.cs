@@ -1421,7 +1421,7 @@ namespace plugins
         {
             string lsNumNota = "";
             string[] content;
-            content = File.ReadAllLines(CaminhoLote(@"C:\inetpub\Services\IntegradorNFSe\bin\lotes\", cnpj + "." + numRps + "." + seRps));
+            content = File.ReadAllLines(CaminhoLote("lotes", cnpj + "." + numRps + "." + seRps));
 
             for (int i = 0; i < content.Length; i++)
             {
