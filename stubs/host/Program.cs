@@ -53,7 +53,7 @@ namespace host
             return resposta;
         }
 
-        public static T Le<T>(string psArquivo)
+        private static T Le<T>(string psArquivo)
         {
             using (StreamReader sr = new StreamReader(psArquivo))
                 return (T)new XmlSerializer(typeof(T)).Deserialize(sr);
