@@ -34,9 +34,11 @@ namespace tests
             prefeitura.Inicia();
         }
 
-        public static string Exemplo(string psNome)
+        public static string Exemplo(string psNome, params string[] trocas)
         {
-            return File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "exemplos", psNome));
+            string lsXml = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "exemplos", psNome));
+            for (int i = 0; i < trocas.Length; i += 2) lsXml = lsXml.Replace(trocas[i], trocas[i + 1]);
+            return lsXml;
         }
 
         public string Executa(string psJob, string psRequisicao, bool pbAssina = false)

@@ -7,7 +7,7 @@ namespace tests
     {
         private static string Cancelamento(string psNumero, string psCodigo)
         {
-            return Ambiente.Exemplo("CancelarNfse.xml").Replace("<Numero>1<", "<Numero>" + psNumero + "<").Replace("<CodigoCancelamento>1<", "<CodigoCancelamento>" + psCodigo + "<");
+            return Ambiente.Exemplo("CancelarNfse.xml", "<Numero>1<", "<Numero>" + psNumero + "<", "<CodigoCancelamento>1<", "<CodigoCancelamento>" + psCodigo + "<");
         }
 
         [Fact]
@@ -57,7 +57,7 @@ namespace tests
                 Assert.Equal("3", Ambiente.Valor(lsResposta, "NumeroLote"));
                 Assert.Equal("301.A", Ambiente.Valor(lsResposta, "Protocolo"));
 
-                lsResposta = ambiente.Executa("ConsultarNfseRps", Ambiente.Exemplo("ConsultarNfseRps.xml").Replace(">101<", ">301<"));
+                lsResposta = ambiente.Executa("ConsultarNfseRps", Ambiente.Exemplo("ConsultarNfseRps.xml", ">101<", ">301<"));
                 Assert.Contains("<InfNfse><Numero>3</Numero>", lsResposta);
                 Assert.Equal("1", Ambiente.Valor(lsResposta, "NfseSubstituida"));
 

@@ -7,13 +7,6 @@ namespace tests
 {
     public class EnvioTests
     {
-        private static string Exemplo(string psNome, params string[] trocas)
-        {
-            string lsXml = Ambiente.Exemplo(psNome);
-            for (int i = 0; i < trocas.Length; i += 2) lsXml = lsXml.Replace(trocas[i], trocas[i + 1]);
-            return lsXml;
-        }
-
         private static void ConfereTresArquivos(string psResposta, string psRps, string psNfse)
         {
             foreach (string lsNome in new[] { Ambiente.Valor(psResposta, "Protocolo"), psRps + ".A", psNfse })
@@ -82,10 +75,10 @@ namespace tests
 
                 string[] respostas =
                 {
-                    ambiente.Executa("ConsultarLoteRps", Exemplo("ConsultarLoteRps.xml", "<Protocolo>1<", "<Protocolo>" + lsProtocolo + "<")),
+                    ambiente.Executa("ConsultarLoteRps", Ambiente.Exemplo("ConsultarLoteRps.xml", "<Protocolo>1<", "<Protocolo>" + lsProtocolo + "<")),
                     ambiente.Executa("ConsultarNfseRps", Ambiente.Exemplo("ConsultarNfseRps.xml")),
                     ambiente.Executa("ConsultarNfse", Ambiente.Exemplo("ConsultarNfse.xml")),
-                    ambiente.Executa("ConsultarNfse", Exemplo("ConsultarNfse.xml", "<NumeroNfseInicial>1<", "<NumeroNfseInicial>202500000001<")),
+                    ambiente.Executa("ConsultarNfse", Ambiente.Exemplo("ConsultarNfse.xml", "<NumeroNfseInicial>1<", "<NumeroNfseInicial>202500000001<")),
                 };
                 foreach (string lsResposta in respostas)
                 {
@@ -120,22 +113,22 @@ namespace tests
             {
                 string lsOptante = "<OptanteSimplesNacional>1<";
                 ambiente.Parametro("simplesNacAliqISS", "2.5");
-                ambiente.Executa("EnviarLoteRps", Exemplo("EnviarLoteRps.xml", "<OptanteSimplesNacional>2<", lsOptante));
+                ambiente.Executa("EnviarLoteRps", Ambiente.Exemplo("EnviarLoteRps.xml", "<OptanteSimplesNacional>2<", lsOptante));
                 Assert.Contains("<ValorCofins>30.00</ValorCofins><Aliquota>2.5</Aliquota><CST>", Ambiente.Lote("201.A"));
 
                 ambiente.Parametro("simplesNacAliqISS", "");
                 ambiente.Parametro("naoEnviaTagIssAliq", "sim");
-                ambiente.Executa("EnviarLoteRps", Exemplo("EnviarLoteRps.xml", "<OptanteSimplesNacional>2<", lsOptante, ">201<", ">202<"));
+                ambiente.Executa("EnviarLoteRps", Ambiente.Exemplo("EnviarLoteRps.xml", "<OptanteSimplesNacional>2<", lsOptante, ">201<", ">202<"));
                 Assert.Contains("<ValorCofins>30.00</ValorCofins><CST>", Ambiente.Lote("202.A"));
 
                 ambiente.Parametro("naoEnviaTagIssAliq", "");
-                ambiente.Executa("EnviarLoteRps", Exemplo("EnviarLoteRps.xml", "<OptanteSimplesNacional>2<", lsOptante, ">201<", ">203<"));
+                ambiente.Executa("EnviarLoteRps", Ambiente.Exemplo("EnviarLoteRps.xml", "<OptanteSimplesNacional>2<", lsOptante, ">201<", ">203<"));
                 Assert.Contains("<ValorIss>50.00</ValorIss><Aliquota>5.00</Aliquota>", Ambiente.Lote("203.A"));
 
-                ambiente.Executa("EnviarLoteRps", Exemplo("EnviarLoteRps.xml", ">201<", ">204<"));
+                ambiente.Executa("EnviarLoteRps", Ambiente.Exemplo("EnviarLoteRps.xml", ">201<", ">204<"));
                 Assert.Contains("<ValorCofins>30.00</ValorCofins><CST>", Ambiente.Lote("204.A"));
 
-                ambiente.Executa("EnviarLoteRps", Exemplo("EnviarLoteRps.xml", ">201<", ">205<", "<IssRetido>2<", "<IssRetido>1<"));
+                ambiente.Executa("EnviarLoteRps", Ambiente.Exemplo("EnviarLoteRps.xml", ">201<", ">205<", "<IssRetido>2<", "<IssRetido>1<"));
                 Assert.Contains("<ValorIss>50.00</ValorIss><Aliquota>5.00</Aliquota>", Ambiente.Lote("205.A"));
             }
         }
@@ -148,10 +141,10 @@ namespace tests
                 ambiente.Executa("EnviarLoteRps", Ambiente.Exemplo("EnviarLoteRps.xml"));
                 Assert.Contains("<CST>01</CST><tpRetPisCofins>2</tpRetPisCofins></Valores>", Ambiente.Lote("201.A"));
 
-                ambiente.Executa("EnviarLoteRps", Exemplo("EnviarLoteRps.xml", ">201<", ">202<", "<CST>01<", "<CST>08<"));
+                ambiente.Executa("EnviarLoteRps", Ambiente.Exemplo("EnviarLoteRps.xml", ">201<", ">202<", "<CST>01<", "<CST>08<"));
                 Assert.Contains("<CST>08</CST></Valores>", Ambiente.Lote("202.A"));
 
-                ambiente.Executa("EnviarLoteRps", Exemplo("EnviarLoteRps.xml", ">201<", ">203<", "<ValorPis>6.50<", "<ValorPis>0<"));
+                ambiente.Executa("EnviarLoteRps", Ambiente.Exemplo("EnviarLoteRps.xml", ">201<", ">203<", "<ValorPis>6.50<", "<ValorPis>0<"));
                 Assert.Contains("<ValorCofins>30.00</ValorCofins><tpRetPisCofins>2</tpRetPisCofins></Valores>", Ambiente.Lote("203.A"));
             }
         }
@@ -161,7 +154,7 @@ namespace tests
         {
             using (Ambiente ambiente = new Ambiente())
             {
-                ambiente.Executa("EnviarLoteRps", Exemplo("EnviarLoteRps.xml", "<Uf>RS<", "<Uf>EX<"));
+                ambiente.Executa("EnviarLoteRps", Ambiente.Exemplo("EnviarLoteRps.xml", "<Uf>RS<", "<Uf>EX<"));
                 Assert.Contains("<Tomador><RazaoSocial>Cliente Exemplo Ltda</RazaoSocial>", Ambiente.Lote("201.A"));
             }
         }
@@ -172,7 +165,7 @@ namespace tests
             using (Ambiente ambiente = new Ambiente())
             {
                 XmlSchemaValidationException erro = Assert.Throws<XmlSchemaValidationException>(() =>
-                    ambiente.Executa("EnviarLoteRpsSincrono", Exemplo("EnviarLoteRpsSincrono.xml", "Suporte tecnico em informatica", "")));
+                    ambiente.Executa("EnviarLoteRpsSincrono", Ambiente.Exemplo("EnviarLoteRpsSincrono.xml", "Suporte tecnico em informatica", "")));
                 Assert.Contains("Discriminacao", erro.Message);
                 Assert.False(Directory.Exists("lotes"));
             }
