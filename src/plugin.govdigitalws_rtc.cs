@@ -229,7 +229,10 @@ namespace plugins
                     }
                 }
                 else
+                {
                     Log.WriteLine("OPERAÇÃO DE SUBSTITUIÇÃO COM PARAMETRO NO CONFIGURADOR INVÁLIDO. CASO USE A OPERAÇÃO, COLOCAR VALOR: sim ");
+                    resposta = "<EnviarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>E98</Codigo><Mensagem>Operação de substituição com parâmetro opsubstituirnf inválido no configurador</Mensagem><Correcao>Caso use a operação, colocar valor: sim</Correcao></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
+                }
             }
             else
             {

@@ -73,7 +73,9 @@ namespace tests
                 ambiente.Executa("EnviarLoteRpsSincrono", Ambiente.Exemplo("EnviarLoteRpsSincrono.xml"));
                 ambiente.Parametro("opsubstituirnf", "talvez");
 
-                Assert.Equal("", ambiente.Executa("EnviarLoteRps", Ambiente.Exemplo("EnviarLoteRpsSubstituicao.xml")));
+                string lsResposta = ambiente.Executa("EnviarLoteRps", Ambiente.Exemplo("EnviarLoteRpsSubstituicao.xml"));
+                Assert.Equal("E98", Ambiente.Valor(lsResposta, "Codigo"));
+                Assert.Contains("opsubstituirnf", Ambiente.Valor(lsResposta, "Mensagem"));
                 Assert.False(File.Exists(Path.Combine("lotes", Ambiente.CNPJ + ".301.A")));
                 Assert.Contains("PARAMETRO NO CONFIGURADOR INVÁLIDO", File.ReadAllText("nfse.log"));
                 Assert.Contains("<Confirmacao>", ambiente.Executa("CancelarNfse", Ambiente.Exemplo("CancelarNfse.xml")));
