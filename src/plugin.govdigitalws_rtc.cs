@@ -582,7 +582,7 @@ namespace plugins
 
             try
             {
-                gsXmlPrefeitura = sr.ReadToEnd();
+                gsXmlPrefeitura = (lsIdentificacao7a.StartsWith("<") ? lsIdentificacao7a + Environment.NewLine : "") + sr.ReadToEnd();
                 gsNumeroNota = lsIdentificacao6;
             }
             catch
@@ -652,7 +652,7 @@ namespace plugins
 
             try
             {
-                gsXmlPrefeitura = sr.ReadToEnd();
+                gsXmlPrefeitura = (lsIdentificacao7a.StartsWith("<") ? lsIdentificacao7a + Environment.NewLine : "") + sr.ReadToEnd();
                 gsNumeroNota = lsIdentificacao6;
             }
             catch
@@ -718,7 +718,7 @@ namespace plugins
 
             try
             {
-                gsXmlPrefeitura = sr.ReadToEnd();
+                gsXmlPrefeitura = (lsIdentificacao7a.StartsWith("<") ? lsIdentificacao7a + Environment.NewLine : "") + sr.ReadToEnd();
                 gsNumeroNota = lsIdentificacao6;
             }
             catch

@@ -73,19 +73,20 @@ namespace tests
                 string lsProtocolo = Ambiente.Valor(ambiente.Executa("EnviarLoteRpsSincrono", Ambiente.Exemplo("EnviarLoteRpsSincrono.xml")), "Protocolo");
                 string lsCodigo = Ambiente.Valor(Ambiente.Lote("1").Substring(Ambiente.Lote("1").IndexOf('<')), "CodigoVerificacao");
 
-                string[] respostas =
+                string[][] consultas =
                 {
-                    ambiente.Executa("ConsultarLoteRps", Ambiente.Exemplo("ConsultarLoteRps.xml", "<Protocolo>1<", "<Protocolo>" + lsProtocolo + "<")),
-                    ambiente.Executa("ConsultarNfseRps", Ambiente.Exemplo("ConsultarNfseRps.xml")),
-                    ambiente.Executa("ConsultarNfse", Ambiente.Exemplo("ConsultarNfse.xml")),
-                    ambiente.Executa("ConsultarNfse", Ambiente.Exemplo("ConsultarNfse.xml", "<NumeroNfseInicial>1<", "<NumeroNfseInicial>202500000001<")),
+                    new[] { "ConsultarLoteRps", Ambiente.Exemplo("ConsultarLoteRps.xml", "<Protocolo>1<", "<Protocolo>" + lsProtocolo + "<") },
+                    new[] { "ConsultarNfseRps", Ambiente.Exemplo("ConsultarNfseRps.xml") },
+                    new[] { "ConsultarNfse", Ambiente.Exemplo("ConsultarNfse.xml") },
+                    new[] { "ConsultarNfse", Ambiente.Exemplo("ConsultarNfse.xml", "<NumeroNfseInicial>1<", "<NumeroNfseInicial>202500000001<") },
                 };
-                foreach (string lsResposta in respostas)
+                foreach (string[] consulta in consultas)
                 {
+                    string lsResposta = ambiente.Executa(consulta[0], consulta[1]);
                     Assert.Matches("<CompNfse><Nfse><InfNfse><Numero>1</Numero><CodigoVerificacao>" + lsCodigo + "</CodigoVerificacao>", lsResposta);
                     Assert.Contains("<IdentificacaoRps><Numero>101</Numero><Serie>A</Serie><Tipo>1</Tipo></IdentificacaoRps>", lsResposta);
+                    Assert.Contains("<ListaNfse>", File.ReadAllText(Path.Combine("xmlprefeitura", Ambiente.CNPJ + ".1.consulta.xml")));
                 }
-                Assert.Contains("<ListaNfse>", File.ReadAllText(Path.Combine("xmlprefeitura", Ambiente.CNPJ + ".1.consulta.xml")));
             }
         }
 

@@ -95,7 +95,7 @@ namespace prefeitura
             else if (lsOperacao == "SubstituirNfse") lsResposta = Substitui(dados);
             else throw new InvalidOperationException("Operação desconhecida: " + lsOperacao);
 
-            return "<" + lsOperacao + "Response xmlns=\"http://nfse.abrasf.org.br\"><outputXML>" + SecurityElement.Escape("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n" + lsResposta) + "</outputXML></" + lsOperacao + "Response>";
+            return "<" + lsOperacao + "Response xmlns=\"http://nfse.abrasf.org.br\"><outputXML>" + SecurityElement.Escape("<?xml version=\"1.0\" encoding=\"UTF-8\"?>" + lsResposta) + "</outputXML></" + lsOperacao + "Response>";
         }
 
         private string RecepcionaLote(XmlDocument dados)
