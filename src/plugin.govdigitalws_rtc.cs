@@ -637,7 +637,7 @@ namespace plugins
         public void BeltaroConsultarNfseRps(nfsetipos.BeltaroConsultarNfseRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
         {
             Log.WriteLine("plugin_govdigitalws_rtc BeltaroConsultarNfseRps " + VERSAO);
-            string lsProtocolo = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie;
+            string lsProtocolo = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "." + Int64.Parse(envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero).ToString() + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie;
             StreamReader sr = new StreamReader(CaminhoLote("lotes", lsProtocolo));
 
             //Copia Dados Antigos
@@ -1424,7 +1424,7 @@ namespace plugins
         {
             string lsNumNota = "";
             string[] content;
-            content = File.ReadAllLines(CaminhoLote("lotes", cnpj + "." + numRps + "." + seRps));
+            content = File.ReadAllLines(CaminhoLote("lotes", cnpj + "." + Int64.Parse(numRps).ToString() + "." + seRps));
 
             for (int i = 0; i < content.Length; i++)
             {

@@ -53,7 +53,8 @@ namespace tests
             {
                 ambiente.Executa("EnviarLoteRpsSincrono", Ambiente.Exemplo("EnviarLoteRpsSincrono.xml"));
 
-                string lsResposta = ambiente.Executa("EnviarLoteRps", Ambiente.Exemplo("EnviarLoteRpsSubstituicao.xml"), true);
+                string lsSubstituicao = Ambiente.Exemplo("EnviarLoteRpsSubstituicao.xml", "<RpsSubstituido><Numero>101<", "<RpsSubstituido><Numero>0101<");
+                string lsResposta = ambiente.Executa("EnviarLoteRps", lsSubstituicao, true);
                 Assert.Equal("3", Ambiente.Valor(lsResposta, "NumeroLote"));
                 Assert.Equal("301.A", Ambiente.Valor(lsResposta, "Protocolo"));
 

@@ -77,6 +77,7 @@ namespace tests
                 {
                     new[] { "ConsultarLoteRps", Ambiente.Exemplo("ConsultarLoteRps.xml", "<Protocolo>1<", "<Protocolo>" + lsProtocolo + "<") },
                     new[] { "ConsultarNfseRps", Ambiente.Exemplo("ConsultarNfseRps.xml") },
+                    new[] { "ConsultarNfseRps", Ambiente.Exemplo("ConsultarNfseRps.xml", ">101<", ">0101<") },
                     new[] { "ConsultarNfse", Ambiente.Exemplo("ConsultarNfse.xml") },
                     new[] { "ConsultarNfse", Ambiente.Exemplo("ConsultarNfse.xml", "<NumeroNfseInicial>1<", "<NumeroNfseInicial>202500000001<") },
                 };
