@@ -891,7 +891,7 @@ namespace plugins
             ret.SubstituicaoNfse.Pedido = new tcPedidoCancelamento();
             ret.SubstituicaoNfse.Pedido.InfPedidoCancelamento = new tcInfPedidoCancelamento();
             ret.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse = new tcIdentificacaoNfse();
-            ret.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio = 4314407;
+            ret.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio = orig.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.CodigoMunicipio;
             ret.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj = new tcCpfCnpj();
             ret.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item = orig.LoteRps.CpfCnpj.Item;
             ret.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal = orig.LoteRps.InscricaoMunicipal;
@@ -999,7 +999,7 @@ namespace plugins
                 ret.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Servico.CodigoPais = infserv.CodigoPais;
                 ret.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Servico.ExigibilidadeISS = infserv.ExigibilidadeISS;
                 ret.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Servico.MunicipioIncidenciaSpecified = true;
-                ret.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Servico.MunicipioIncidencia = 4314407;
+                ret.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Servico.MunicipioIncidencia = infserv.CodigoMunicipio;
                 ret.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Servico.NumeroProcesso = infserv.NumeroProcesso;
 
                 ret.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Prestador = new tcIdentificacaoPrestador();

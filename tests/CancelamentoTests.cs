@@ -53,10 +53,12 @@ namespace tests
             {
                 ambiente.Executa("EnviarLoteRpsSincrono", Ambiente.Exemplo("EnviarLoteRpsSincrono.xml"));
 
-                string lsSubstituicao = Ambiente.Exemplo("EnviarLoteRpsSubstituicao.xml", "<RpsSubstituido><Numero>101<", "<RpsSubstituido><Numero>0101<");
+                string lsSubstituicao = Ambiente.Exemplo("EnviarLoteRpsSubstituicao.xml", "4314407", "4305108", "<RpsSubstituido><Numero>101<", "<RpsSubstituido><Numero>0101<");
                 string lsResposta = ambiente.Executa("EnviarLoteRps", lsSubstituicao, true);
                 Assert.Equal("3", Ambiente.Valor(lsResposta, "NumeroLote"));
                 Assert.Equal("301.A", Ambiente.Valor(lsResposta, "Protocolo"));
+                Assert.Contains("<CodigoMunicipio>4305108</CodigoMunicipio></IdentificacaoNfse>", File.ReadAllText("nfse.log"));
+                Assert.Contains("<MunicipioIncidencia>4305108</MunicipioIncidencia>", Ambiente.Lote("301.A"));
 
                 lsResposta = ambiente.Executa("ConsultarNfseRps", Ambiente.Exemplo("ConsultarNfseRps.xml", ">101<", ">301<"));
                 Assert.Contains("<InfNfse><Numero>3</Numero>", lsResposta);
