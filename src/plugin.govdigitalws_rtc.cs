@@ -529,7 +529,7 @@ namespace plugins
                 else
                 {
                     XmlNodeList xmlNodeListMensagemRetorno = xmlDoc.GetElementsByTagName("MensagemRetorno", "*");
-                    Log.WriteLine("Lista erros : " + xmlNodeListMensagemRetorno.Count +  "|" + xmlNodeListMensagemRetorno[0].InnerText);
+                    Log.WriteLine("Lista erros : " + xmlNodeListMensagemRetorno.Count +  "|" + (xmlNodeListMensagemRetorno.Count > 0 ? xmlNodeListMensagemRetorno[0].InnerText : ""));
 
                     if (xmlNodeListMensagemRetorno != null && xmlNodeListMensagemRetorno.Count > 0)
                     {
