@@ -604,7 +604,7 @@ namespace plugins
                         "<Nfse>" +
                         "<InfNfse>" +
                         "<Numero>" + lsIdentificacao6 + "</Numero>" +
-                        "<CodigoVerificacao>" + (string)lsIdentificacao7 + "</CodigoVerificacao>" +
+                        "<CodigoVerificacao>" + lsIdentificacao7 + "</CodigoVerificacao>" +
                         "<DataEmissao>" + lsIdentificacao5 + "</DataEmissao>" +
                         lsSubstituta +
                         "<DeclaracaoPrestacaoServico>" +
@@ -671,7 +671,7 @@ namespace plugins
                         "<Nfse>" +
                         "<InfNfse>" +
                         "<Numero>" + lsIdentificacao6 + "</Numero>" +
-                        "<CodigoVerificacao>" + (string)lsIdentificacao7 + "</CodigoVerificacao>" +
+                        "<CodigoVerificacao>" + lsIdentificacao7 + "</CodigoVerificacao>" +
                         "<DataEmissao>" + lsIdentificacao5 + "</DataEmissao>" +
                         lsSubstituta +
                         "<DeclaracaoPrestacaoServico>" +
@@ -739,7 +739,7 @@ namespace plugins
                         "<Nfse>" +
                         "<InfNfse>" +
                         "<Numero>" + lsIdentificacao6 + "</Numero>" +
-                        "<CodigoVerificacao>" + (string)lsIdentificacao7 + "</CodigoVerificacao>" +
+                        "<CodigoVerificacao>" + lsIdentificacao7 + "</CodigoVerificacao>" +
                         "<DataEmissao>" + lsIdentificacao5 + "</DataEmissao>" +
                         lsSubstituta +
                         "<DeclaracaoPrestacaoServico>" +
@@ -957,7 +957,7 @@ namespace plugins
                 ret.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Servico.Valores.DescontoCondicionadoSpecified = infvalores.DescontoCondicionadoSpecified;
                 ret.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Servico.Valores.DescontoCondicionado = infvalores.DescontoCondicionado;
 
-                string cst = (string)infserv.CST;
+                string cst = infserv.CST;
                 if (!string.IsNullOrEmpty(cst))
                 {
                     cst = cst.Trim();
@@ -974,7 +974,7 @@ namespace plugins
                     }
                 }
 
-                string lsTpRetPisCofins = (string)infserv.tpRetPisCofins;
+                string lsTpRetPisCofins = infserv.tpRetPisCofins;
                 tsTipoRetPISCofins tpRetPisCofins;
 
                 if (!string.IsNullOrEmpty(lsTpRetPisCofins))
@@ -1032,7 +1032,7 @@ namespace plugins
                             if (infprest.Tomador.IdentificacaoTomador.CpfCnpj != null)
                             {
                                 ret.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj = new tcCpfCnpj();
-                                ret.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = (ItemChoiceType)(infprest.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cpf ? ItemChoiceType.Cpf : ItemChoiceType.Cnpj);
+                                ret.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = infprest.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cpf ? ItemChoiceType.Cpf : ItemChoiceType.Cnpj;
                                 ret.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj.Item = infprest.Tomador.IdentificacaoTomador.CpfCnpj.Item;
                             }
                             ret.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.InscricaoMunicipal = infprest.Tomador.IdentificacaoTomador.InscricaoMunicipal;
@@ -1122,7 +1122,7 @@ namespace plugins
                 ret.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.Valores.DescontoCondicionadoSpecified = infvalores.DescontoCondicionadoSpecified;
                 ret.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.Valores.DescontoIncondicionado = infvalores.DescontoIncondicionado;
 
-                string cst = (string)infserv.CST;
+                string cst = infserv.CST;
                 if (!string.IsNullOrEmpty(cst))
                 {
                     cst = cst.Trim();
@@ -1147,7 +1147,7 @@ namespace plugins
 
                 ret.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.Valores.TpRetPisCofinsSpecified = false;
 
-                string lsTpRetPisCofins = (string)infserv.tpRetPisCofins;
+                string lsTpRetPisCofins = infserv.tpRetPisCofins;
                 tsTipoRetPISCofins tpRetPisCofins;
 
                 if (!string.IsNullOrEmpty(lsTpRetPisCofins))
@@ -1164,7 +1164,7 @@ namespace plugins
                         tpRetPisCofins = (tsTipoRetPISCofins)Enum.Parse(typeof(tsTipoRetPISCofins), "Item" + lsTpRetPisCofins, true);
                         ret.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.Valores.TpRetPisCofins = tpRetPisCofins;
                         Log.WriteLine("entrei 3 - " + ret.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.Valores.CST);
-                        if ((Int32)ret.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.Valores.CST != 0 && ret.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.Valores.CST != tsTipoCST.Item08 && ret.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.Valores.CST != tsTipoCST.Item09)
+                        if (ret.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.Valores.CST != tsTipoCST.Item00 && ret.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.Valores.CST != tsTipoCST.Item08 && ret.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.Valores.CST != tsTipoCST.Item09)
                         {
                             ret.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.Valores.TpRetPisCofinsSpecified = true;
                         }
@@ -1284,7 +1284,7 @@ namespace plugins
                             if (inftomador.IdentificacaoTomador.CpfCnpj != null)
                             {
                                 retTomador.IdentificacaoTomador.CpfCnpj = new tcCpfCnpj();
-                                retTomador.IdentificacaoTomador.CpfCnpj.ItemElementName = (ItemChoiceType)(inftomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cpf ? ItemChoiceType.Cpf : ItemChoiceType.Cnpj);
+                                retTomador.IdentificacaoTomador.CpfCnpj.ItemElementName = inftomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cpf ? ItemChoiceType.Cpf : ItemChoiceType.Cnpj;
                                 retTomador.IdentificacaoTomador.CpfCnpj.Item = inftomador.IdentificacaoTomador.CpfCnpj.Item;
                             }
                             retTomador.IdentificacaoTomador.InscricaoMunicipal = inftomador.IdentificacaoTomador.InscricaoMunicipal;
