@@ -975,7 +975,6 @@ namespace plugins
                 }
 
                 string lsTpRetPisCofins = infserv.tpRetPisCofins;
-                tsTipoRetPISCofins tpRetPisCofins;
 
                 if (!string.IsNullOrEmpty(lsTpRetPisCofins))
                 {
@@ -983,8 +982,7 @@ namespace plugins
                     if (lsTpRetPisCofins.StartsWith("Item", StringComparison.OrdinalIgnoreCase))
                         lsTpRetPisCofins = lsTpRetPisCofins.Substring(4);
 
-                    tpRetPisCofins = (tsTipoRetPISCofins)Enum.Parse(typeof(tsTipoRetPISCofins), "Item" + lsTpRetPisCofins, true);
-                    ret.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Servico.Valores.TpRetPisCofins = tpRetPisCofins;
+                    ret.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Servico.Valores.TpRetPisCofins = (tsTipoRetPISCofins)Enum.Parse(typeof(tsTipoRetPISCofins), "Item" + lsTpRetPisCofins, true);
                 }
 
                 ret.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Servico.IssRetido = infserv.IssRetido;
@@ -1148,7 +1146,6 @@ namespace plugins
                 ret.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.Valores.TpRetPisCofinsSpecified = false;
 
                 string lsTpRetPisCofins = infserv.tpRetPisCofins;
-                tsTipoRetPISCofins tpRetPisCofins;
 
                 if (!string.IsNullOrEmpty(lsTpRetPisCofins))
                 {
@@ -1161,8 +1158,7 @@ namespace plugins
                     try
                     {
                         Log.WriteLine("entrei 2 - " + lsTpRetPisCofins);
-                        tpRetPisCofins = (tsTipoRetPISCofins)Enum.Parse(typeof(tsTipoRetPISCofins), "Item" + lsTpRetPisCofins, true);
-                        ret.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.Valores.TpRetPisCofins = tpRetPisCofins;
+                        ret.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.Valores.TpRetPisCofins = (tsTipoRetPISCofins)Enum.Parse(typeof(tsTipoRetPISCofins), "Item" + lsTpRetPisCofins, true);
                         Log.WriteLine("entrei 3 - " + ret.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.Valores.CST);
                         if (ret.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.Valores.CST != tsTipoCST.Item00 && ret.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.Valores.CST != tsTipoCST.Item08 && ret.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.Valores.CST != tsTipoCST.Item09)
                         {
@@ -1340,7 +1336,6 @@ namespace plugins
             ret.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio = orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio;
 
             string input = orig.Pedido.InfPedidoCancelamento.CodigoCancelamento.ToString();
-            tsCodJustCanc codcanc;
 
             if (!string.IsNullOrEmpty(input))
             {
@@ -1348,8 +1343,7 @@ namespace plugins
                 if (input.StartsWith("Item", StringComparison.OrdinalIgnoreCase))
                     input = input.Substring(4);
 
-                codcanc = (tsCodJustCanc)System.Enum.Parse(typeof(tsCodJustCanc), "Item" + input, true);
-                ret.Pedido.InfPedidoCancelamento.CMotivo = codcanc;
+                ret.Pedido.InfPedidoCancelamento.CMotivo = (tsCodJustCanc)System.Enum.Parse(typeof(tsCodJustCanc), "Item" + input, true);
             }
             ret.Pedido.InfPedidoCancelamento.XMotivo = "Nota não efetivada - Motivo: " + input;
             return ret;
