@@ -1335,17 +1335,17 @@ namespace plugins
             ret.Pedido.InfPedidoCancelamento.CodigoCancelamento = 2; // Erro na Emissão
             ret.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio = orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio;
 
-            string input = orig.Pedido.InfPedidoCancelamento.CodigoCancelamento.ToString();
+            string lsCodigoCancelamento = orig.Pedido.InfPedidoCancelamento.CodigoCancelamento.ToString();
 
-            if (!string.IsNullOrEmpty(input))
+            if (!string.IsNullOrEmpty(lsCodigoCancelamento))
             {
-                input = input.Trim();
-                if (input.StartsWith("Item", StringComparison.OrdinalIgnoreCase))
-                    input = input.Substring(4);
+                lsCodigoCancelamento = lsCodigoCancelamento.Trim();
+                if (lsCodigoCancelamento.StartsWith("Item", StringComparison.OrdinalIgnoreCase))
+                    lsCodigoCancelamento = lsCodigoCancelamento.Substring(4);
 
-                ret.Pedido.InfPedidoCancelamento.CMotivo = (tsCodJustCanc)System.Enum.Parse(typeof(tsCodJustCanc), "Item" + input, true);
+                ret.Pedido.InfPedidoCancelamento.CMotivo = (tsCodJustCanc)System.Enum.Parse(typeof(tsCodJustCanc), "Item" + lsCodigoCancelamento, true);
             }
-            ret.Pedido.InfPedidoCancelamento.XMotivo = "Nota não efetivada - Motivo: " + input;
+            ret.Pedido.InfPedidoCancelamento.XMotivo = "Nota não efetivada - Motivo: " + lsCodigoCancelamento;
             return ret;
 
         }
